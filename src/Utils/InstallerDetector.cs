@@ -1,0 +1,27 @@
+namespace ZalleZo.LocalApp.Utils;
+
+/// <summary>
+/// Detects the installer through its named mutex.
+/// </summary>
+public static class InstallerDetector
+{
+    private static readonly string MUTEX_NAME = @"Global\gslocalsetup";
+
+    public static bool InstallerIsRunning()
+    {
+        try
+        {
+            // Only the existence of the mutex matters; the handle is not used.
+            return Mutex.TryOpenExisting(MUTEX_NAME, out Mutex mutex);
+        }
+        catch (UnauthorizedAccessException)
+        {
+            // Access denied means the mutex exists, so the installer is treated as running.
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+}
