@@ -35,7 +35,7 @@ namespace ZalleZo.LocalApp
             return JsonSerializer.Serialize(obj, stringifyOptions);
         }
 
-        public static string ReplacePlaceholders(string resourceString, params object[] replaceStrings)
+        public static string ReplacePlaceholders(this string resourceString, params object[] replaceStrings)
         {
             for (int i = 0; i < replaceStrings.Length; i++)
             {

@@ -23,7 +23,7 @@ public class ClientToServerJsonConverter : JsonConverter<ClientToServerData>
                 // Canary messages have no subtype and parse as the base type.
                 return StringUtils.JsonParse<ClientToServerData>(ref reader);
             case ClientToServerMessageType.File:
-                var fileEvent = (FileEventType)getJsonPropertyValue(reader, nameof(FileMessageData.EventType));
+                var fileEvent = (FileEventType)getJsonPropertyValue(reader, nameof(FileMessageData.FileMessageDataData.EventType));
 
                 switch (fileEvent)
                 {
@@ -49,7 +49,7 @@ public class ClientToServerJsonConverter : JsonConverter<ClientToServerData>
                         throw new JsonException();
                 }
             case ClientToServerMessageType.Folder:
-                var folderEvent = (FolderEventType)getJsonPropertyValue(reader, nameof(FolderMessageData.EventType));
+                var folderEvent = (FolderEventType)getJsonPropertyValue(reader, nameof(FolderMessageData.FolderMessageDataData.EventType));
 
                 switch (folderEvent)
                 {

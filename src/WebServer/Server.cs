@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Data.Common;
 using System.Data.Odbc;
 using System.IO;
 using System.IO.Pipelines;
@@ -61,7 +62,7 @@ public class Server {
     builder.Services.AddControllers();
     
     builder.Services.AddCors(options => options.AddDefaultPolicy(corsPolicyBuilder => {
-      corsPolicyBuilder.WithOrigins(localSettingsService.LocalSettings.Environment == GSEnvironment.Production ? ALLOWED_ORIGINS_PROD : ALLOWED_ORIGINS_DEV)
+      corsPolicyBuilder.WithOrigins(localSettingsService.LocalSettings.Environment == GSEnvironment.Prod ? ALLOWED_ORIGINS_PROD : ALLOWED_ORIGINS_DEV)
         .AllowAnyHeader()
         .AllowAnyMethod()
         .SetPreflightMaxAge(TimeSpan.FromHours(2));
@@ -134,7 +135,7 @@ public class Server {
     var webSocketOptions = new WebSocketOptions {
       KeepAliveInterval = TimeSpan.FromMinutes(2)
     };
-    webSocketOptions.AllowedOrigins.AddRange(localSettingsService.LocalSettings.Environment == GSEnvironment.Production ? ALLOWED_ORIGINS_PROD : ALLOWED_ORIGINS_DEV);
+    webSocketOptions.AllowedOrigins.AddRange(localSettingsService.LocalSettings.Environment == GSEnvironment.Prod ? ALLOWED_ORIGINS_PROD : ALLOWED_ORIGINS_DEV);
     app.UseWebSockets(webSocketOptions);
     
     app.UseMiddleware<AcceptWebSocketMiddleware>();

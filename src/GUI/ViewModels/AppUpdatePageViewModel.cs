@@ -4,7 +4,6 @@ using ReactiveUI;
 using System;
 using System.Reactive.Linq;
 using Avalonia.Controls;
-using ZalleZo.LocalApp.Constants;
 using ZalleZo.LocalApp.Models;
 using ZalleZo.LocalApp.Utils;
 using System.Text.Json;

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.Net;
 using System.Net.Http;
 using DesktopNotifications;
-using ZalleZo.LocalApp.Constants;
 using ZalleZo.LocalApp.Models;
 using ZalleZo.LocalApp.Utils;
 using Avalonia.Controls.ApplicationLifetimes;

@@ -12,7 +12,7 @@ public partial class SettingsSubPageView : UserControl
     /// </summary>
     public SettingsSubPageView()
     {
-        // Loads the paired XAML, where Save requires HasChanges and no portInput errors.
+        // Loads the paired XAML, where Save requires FormDirty and no portInput errors.
         InitializeComponent();
     }
 }
