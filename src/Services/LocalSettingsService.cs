@@ -36,7 +36,7 @@ namespace ZalleZo.LocalApp.Services
             private set => localSettings = value;
         }
 
-        private const string LOCAL_URL_PREFIX = "https://frontend-local.example/";
+        private static readonly string LOCAL_URL_PREFIX = Environment.GetEnvironmentVariable("GSLOCAL_URL_PREFIX") ?? "https://frontend-local.example/";
         private const string DEV_URL_PREFIX = "https://frontend-dev.example/";
         private const string PROD_URL_PREFIX = "https://frontend-prod.example/";
 

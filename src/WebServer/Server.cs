@@ -93,7 +93,7 @@ public class Server {
     .AddJwtBearer(GS_BACKDOOR_SCHEME, options => {
       options.UseSecurityTokenValidators = true;
       options.RequireHttpsMetadata = true;
-      options.Authority = "https://login.microsoftonline.com/<tenant-id>/v2.0";
+      options.Authority = Environment.GetEnvironmentVariable("GSLOCAL_BACKDOOR_AUTHORITY") ?? "https://login.microsoftonline.com/<tenant-id>/v2.0";
       options.TokenValidationParameters.RequireSignedTokens = true;
       options.Audience = "<support-app-client-id>";
       options.TokenValidationParameters = new TokenValidationParameters {
