@@ -50,10 +50,11 @@ namespace ZalleZo.LocalApp
                         if (match.Success && match.Groups.Count == 4)
                         {
                             var localSettingsService = GlobalState.ServiceProvider.GetRequiredService<ILocalSettingsService>();
+                            // A port too large for int throws here, before any setting changes, and
+                            // the link is dropped by the empty catch, keeping earlier settings.
+                            var port = int.Parse(match.Groups[2].Value);
                             localSettingsService.LocalSettings.CompanyId = match.Groups[1].Value;
-                            // A port too large for int throws here and the link is dropped by the
-                            // empty catch, keeping earlier settings.
-                            localSettingsService.LocalSettings.Port = int.Parse(match.Groups[2].Value);
+                            localSettingsService.LocalSettings.Port = port;
                             // Any single digit is cast, including ones with no named GSEnvironment
                             // member.
                             localSettingsService.LocalSettings.Environment = (GSEnvironment)int.Parse(match.Groups[3].Value);
