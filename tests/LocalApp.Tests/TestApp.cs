@@ -1,11 +1,18 @@
+using System.Diagnostics;
+using System.Net.WebSockets;
 using System.Reflection;
+using System.Text;
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ZalleZo.LocalApp;
 using ZalleZo.LocalApp.GUI;
+using ZalleZo.LocalApp.GUI.ViewModels;
 using ZalleZo.LocalApp.Models;
+using ZalleZo.LocalApp.Services;
 
 [assembly: AvaloniaTestApplication(typeof(ZalleZo.LocalApp.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,8 +20,8 @@ using ZalleZo.LocalApp.Models;
 namespace ZalleZo.LocalApp.Tests;
 
 /// <summary>
-/// The app's own App class on Avalonia's headless platform, and the services as Program joins
-/// them, with the settings file kept in a fresh folder.
+/// The app's own App class on Avalonia's headless platform, the services as Program joins them
+/// (settings kept in a fresh folder), and a client of the cloud stand-in and of the app's socket.
 /// </summary>
 public static class TestApp
 {
@@ -31,17 +38,33 @@ public static class TestApp
             {
                 StartServices();
                 typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
-                    .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
+                    .SetValue(builder, new TestLifetime());
             });
 
-    public static IClassicDesktopStyleApplicationLifetime Lifetime =>
-        (IClassicDesktopStyleApplicationLifetime)Application.Current!.ApplicationLifetime!;
+    public static TestLifetime Lifetime => (TestLifetime)Application.Current!.ApplicationLifetime!;
 
-    public static IServiceProvider StartServices(params string[] args)
+    /// <summary>
+    /// Avalonia's desktop lifetime, but a shutdown is only counted: the real one would end the
+    /// headless session that runs the tests.
+    /// </summary>
+    public class TestLifetime : ClassicDesktopStyleApplicationLifetime, IControlledApplicationLifetime
     {
-        var dataFolder = Directory.CreateTempSubdirectory("gslocal-test").FullName;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataFolder);
-        GlobalState.ServiceProvider = Program.BuildServices(args).Build().Services;
+        public int ShutdownRequests { get; private set; }
+
+        void IControlledApplicationLifetime.Shutdown(int exitCode) => ShutdownRequests++;
+    }
+
+    public static string CloudUrl => Environment.GetEnvironmentVariable("GSLOCAL_URL_PREFIX")!;
+
+    public static T Get<T>() where T : notnull => GlobalState.ServiceProvider.GetRequiredService<T>();
+
+    public static IServiceProvider StartServices(string? dataFolder = null)
+    {
+        // The server finds its controller in the application's assembly, which in a test run is
+        // not the entry assembly.
+        Environment.SetEnvironmentVariable("ASPNETCORE_APPLICATIONNAME", typeof(Program).Assembly.GetName().Name);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataFolder ?? Directory.CreateTempSubdirectory("gslocal-test").FullName);
+        GlobalState.ServiceProvider = Program.BuildServices([]).Build().Services;
         return GlobalState.ServiceProvider;
     }
 
@@ -53,5 +76,83 @@ public static class TestApp
             Assert.True(DateTime.UtcNow < deadline, "timed out");
             await Task.Delay(50);
         }
+    }
+
+    /// <summary>
+    /// Signs in on the company ID page against the cloud stand-in (the Local environment).
+    /// </summary>
+    public static async Task<CompanyIdPageViewModel> SignIn(int port, string companyId = "ACME0001", bool remember = false)
+    {
+        var settings = Get<ILocalSettingsService>().LocalSettings;
+        settings.Environment = GSEnvironment.Local;
+        settings.Port = port;
+        var page = new CompanyIdPageViewModel { CompanyId = companyId, RememberCompanyId = remember };
+        await page.SubmitCompanyId();
+        return page;
+    }
+
+    /// <summary>
+    /// A token from the stand-in: "issuers/&lt;company id&gt;" or "support".
+    /// </summary>
+    public static async Task<string> Token(string issuer)
+    {
+        using var client = new HttpClient();
+        var response = await client.PostAsync($"{CloudUrl}{issuer}/token", null);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("access_token").GetString()!;
+    }
+
+    public static async Task<ClientWebSocket> Connect(int port, string query)
+    {
+        var socket = new ClientWebSocket { Options = { CollectHttpResponseDetails = true } };
+        await socket.ConnectAsync(new Uri($"ws://localhost:{port}/connect?{query}"), CancellationToken.None);
+        return socket;
+    }
+
+    public static async Task<JsonElement> Request(ClientWebSocket socket, string message)
+    {
+        await socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
+        return await Receive(socket);
+    }
+
+    public static async Task<JsonElement> Receive(ClientWebSocket socket)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var message = new MemoryStream();
+        var buffer = new byte[65536];
+        WebSocketReceiveResult result;
+        do
+        {
+            result = await socket.ReceiveAsync(buffer, timeout.Token);
+            message.Write(buffer, 0, result.Count);
+        } while (!result.EndOfMessage);
+        return JsonDocument.Parse(message.ToArray()).RootElement;
+    }
+
+    /// <summary>
+    /// Offers a version from the stand-in's installers folder, with a hash.txt of its own when a
+    /// wrong hash is wanted.
+    /// </summary>
+    public static void OfferVersion(string version, string? hash = null)
+    {
+        var folder = Environment.GetEnvironmentVariable("CLOUD_INSTALLERS_DIR")!;
+        File.WriteAllText(Path.Combine(folder, "latest.txt"), version);
+        File.Delete(Path.Combine(folder, "hash.txt"));
+        if (hash != null)
+        {
+            File.WriteAllText(Path.Combine(folder, "hash.txt"), hash);
+        }
+    }
+
+    /// <summary>
+    /// The built program, started as a user starts it, with its settings in dataFolder.
+    /// </summary>
+    public static Process StartProgram(string dataFolder, params string[] args)
+    {
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "TELSALIA Local"), args)
+        {
+            RedirectStandardOutput = true,
+        };
+        start.Environment["XDG_DATA_HOME"] = dataFolder;
+        return Process.Start(start)!;
     }
 }
