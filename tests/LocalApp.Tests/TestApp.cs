@@ -108,6 +108,21 @@ public static class TestApp
         return socket;
     }
 
+    /// <summary>
+    /// A socket to a signed-in server.
+    /// </summary>
+    public static async Task<ClientWebSocket> SignInAndConnect(int port)
+    {
+        await SignIn(port);
+        return await Connect(port, "Authorization=" + await Token("issuers/ACME0001"));
+    }
+
+    /// <summary>
+    /// Sends a command of messageType with the given data and gives the reply.
+    /// </summary>
+    public static Task<JsonElement> Command(ClientWebSocket socket, int messageType, string guid, object data) =>
+        Request(socket, JsonSerializer.Serialize(new { messageType, guid, data }));
+
     public static async Task<JsonElement> Request(ClientWebSocket socket, string message)
     {
         await socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
