@@ -455,7 +455,7 @@ public class Server {
               while (await reader.ReadAsync()) {
                 List<object> row = [];
                 for (int i = 0; i < reader.FieldCount; i++) {
-                  row.Add(reader[i]);
+                  row.Add(reader.IsDBNull(i) ? null : reader[i]);
                 }
                 response.Rows.Add(row);
               }
