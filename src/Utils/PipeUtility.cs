@@ -38,19 +38,21 @@ public static class PipeUtility
 
     /// <summary>
     /// Serves one connection at a time, one after another, on a background task for the life of the
-    /// process; errors are ignored so that the loop keeps listening.
+    /// process; errors are ignored so that the loop keeps listening. One server stream serves every
+    /// connection, so the pipe keeps listening between them: a launch that connects right after the
+    /// IsAnotherInstanceRunning probe is not dropped.
     /// </summary>
     public static void StartPipeServer(Action? showWindowCommand)
     {
         Task.Run(() =>
         {
+            using var server = new NamedPipeServerStream(PIPE_NAME, PipeDirection.In);
             while (true)
             {
                 try
                 {
-                    using var server = new NamedPipeServerStream(PIPE_NAME, PipeDirection.In);
                     server.WaitForConnection();
-                    using var reader = new StreamReader(server);
+                    using var reader = new StreamReader(server, leaveOpen: true);
                     string? line = reader.ReadLine();
                     if (line == "open")
                     {
@@ -59,6 +61,16 @@ public static class PipeUtility
                 }
                 catch
                 {
+                }
+                finally
+                {
+                    try
+                    {
+                        server.Disconnect();
+                    }
+                    catch
+                    {
+                    }
                 }
             }
         });
