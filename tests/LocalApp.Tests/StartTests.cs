@@ -1,4 +1,4 @@
-using System.Net.Sockets;
+using System.Diagnostics;
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -34,7 +34,7 @@ public class StartTests
         using var program = TestApp.StartProgram(data, "gslocal://GLOBEX02/5501/2");
         try
         {
-            await TestApp.WaitFor(() => isListening(5501), 60);
+            await TestApp.WaitFor(() => TestApp.IsListening(5501), 60);
             var settings = readSettings(data);
             Assert.Equal("GLOBEX02", settings.GetProperty("companyId").GetString());
             Assert.Equal(5501, settings.GetProperty("port").GetInt32());
@@ -60,7 +60,7 @@ public class StartTests
         using var program = TestApp.StartProgram(data, "gslocal://GLOBEX02/99999999999/2");
         try
         {
-            await TestApp.WaitFor(() => isListening(5502), 60);
+            await TestApp.WaitFor(() => TestApp.IsListening(5502), 60);
             Assert.Equal("ACME0001", readSettings(data).GetProperty("companyId").GetString());
         }
         finally
@@ -73,17 +73,46 @@ public class StartTests
     private static JsonElement readSettings(string data) =>
         JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "GS Local", "gslocal.settings"))).RootElement;
 
-    private static bool isListening(int port)
+    private static bool windowShown()
     {
-        using var client = new TcpClient();
+        using var xwininfo = Process.Start(new ProcessStartInfo("xwininfo", ["-name", "TELSALIA Local"])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        xwininfo.WaitForExit();
+        return xwininfo.ExitCode == 0;
+    }
+
+    [Fact]
+    public async Task SecondLaunch_ShowsTheRunningWindowAndExits()
+    {
+        var data = Directory.CreateTempSubdirectory("gslocal-test").FullName;
+        Directory.CreateDirectory(Path.Combine(data, "GS Local"));
+        File.WriteAllText(Path.Combine(data, "GS Local", "gslocal.settings"), """{"rememberCompanyId":true,"companyId":"ACME0001","environment":2,"port":5503}""");
+        using var first = TestApp.StartProgram(data);
         try
         {
-            client.Connect("localhost", port);
-            return true;
+            // Signing in closes the window.
+            await TestApp.WaitFor(() => TestApp.IsListening(5503), 60);
+            await TestApp.WaitFor(() => !windowShown());
+
+            using var second = TestApp.StartProgram(data);
+            Assert.True(second.WaitForExit(10000));
+            await TestApp.WaitFor(windowShown);
         }
-        catch (SocketException)
+        finally
         {
-            return false;
+            first.Kill(true);
+            first.WaitForExit();
         }
+    }
+
+    [Fact]
+    public void LaunchWhileInstallerRuns_NeverStarts()
+    {
+        using var installer = new Mutex(false, @"Global\gslocalsetup");
+        using var program = TestApp.StartProgram(Directory.CreateTempSubdirectory("gslocal-test").FullName);
+        Assert.True(program.WaitForExit(10000));
     }
 }

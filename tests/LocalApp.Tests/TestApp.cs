@@ -158,6 +158,20 @@ public static class TestApp
         }
     }
 
+    public static bool IsListening(int port)
+    {
+        using var client = new System.Net.Sockets.TcpClient();
+        try
+        {
+            client.Connect("localhost", port);
+            return true;
+        }
+        catch (System.Net.Sockets.SocketException)
+        {
+            return false;
+        }
+    }
+
     /// <summary>
     /// The built program, started as a user starts it, with its settings in dataFolder.
     /// </summary>
