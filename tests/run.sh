@@ -10,7 +10,7 @@ apt-get install -y -qq --no-install-recommends xvfb x11-utils xsel xdg-utils cur
 
 # PostgreSQL with the test role, database and table, reached through the DSN of tests/data/odbc.ini.
 pg_ctlcluster $(pg_lsclusters -h | awk 'NR==1 {print $1, $2}') start 2>/dev/null || true
-until pg_isready -q -h localhost; do sleep 1; done
+for _ in $(seq 1 60); do pg_isready -q -h localhost && break; sleep 1; done
 psql_admin() { su postgres -c "psql -qtA -c \"$1\""; }
 [ "$(psql_admin "SELECT 1 FROM pg_roles WHERE rolname = 'gslocal'")" = 1 ] ||
     psql_admin "CREATE ROLE gslocal LOGIN PASSWORD 'gslocal'"
@@ -21,6 +21,7 @@ PGPASSWORD=gslocal PGOPTIONS='--client-min-messages=warning' \
 export ODBCINI="$PWD/tests/data/odbc.ini"
 
 # The link tests start the program itself, which needs a display.
+rm -f /tmp/.X98-lock /tmp/.X11-unix/X98
 Xvfb :98 -screen 0 1280x800x24 >/dev/null 2>&1 &
 XVFB_PID=$!
 export DISPLAY=:98
