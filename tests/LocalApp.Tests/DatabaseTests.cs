@@ -31,8 +31,6 @@ public class DatabaseTests
         }));
     }
 
-    private static string errorOf(JsonElement reply) => reply.GetProperty("error").GetProperty("message").GetString()!;
-
     private static string rowsOf(JsonElement reply) => reply.GetProperty("data").GetProperty("rows").GetRawText();
 
     [AvaloniaFact]
@@ -41,7 +39,7 @@ public class DatabaseTests
         using var socket = await TestApp.SignInAndConnect(5701);
         var reply = await TestApp.Command(socket, Database, "d1", new { eventType = 0, dsn = Dsn });
         Assert.Equal(JsonValueKind.Null, reply.GetProperty("error").ValueKind);
-        Assert.Contains("Data source name not found", errorOf(await TestApp.Command(socket, Database, "d2", new { eventType = 0, dsn = "no_such_dsn" })));
+        Assert.Contains("Data source name not found", TestApp.ErrorOf(await TestApp.Command(socket, Database, "d2", new { eventType = 0, dsn = "no_such_dsn" })));
     }
 
     [AvaloniaFact]
@@ -63,10 +61,10 @@ public class DatabaseTests
     {
         using var socket = await TestApp.SignInAndConnect(5703);
 
-        Assert.Equal(LocalAppStr.ODBCQueryParameterCountException.ReplacePlaceholders(1, 2), errorOf(await execute(socket, "x1", 1, 1, 2)));
-        Assert.Equal(LocalAppStr.LocalQueryNotFound.ReplacePlaceholders(99), errorOf(await execute(socket, "x2", 99)));
-        Assert.Equal(LocalAppStr.ArraysMayNotBeNested, errorOf(await execute(socket, "x3", 2, (object)new object[] { 1, new[] { 2 } })));
-        Assert.Equal(LocalAppStr.ObjectsNotSupported, errorOf(await execute(socket, "x4", 1, new { id = 1 })));
+        Assert.Equal(LocalAppStr.ODBCQueryParameterCountException.ReplacePlaceholders(1, 2), TestApp.ErrorOf(await execute(socket, "x1", 1, 1, 2)));
+        Assert.Equal(LocalAppStr.LocalQueryNotFound.ReplacePlaceholders(99), TestApp.ErrorOf(await execute(socket, "x2", 99)));
+        Assert.Equal(LocalAppStr.ArraysMayNotBeNested, TestApp.ErrorOf(await execute(socket, "x3", 2, (object)new object[] { 1, new[] { 2 } })));
+        Assert.Equal(LocalAppStr.ObjectsNotSupported, TestApp.ErrorOf(await execute(socket, "x4", 1, new { id = 1 })));
         Assert.Equal("""[[1,"apple",10]]""", rowsOf(await execute(socket, "x5", 1, 1)));
     }
 

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.WebSockets;
-using System.Text.Json;
 using Avalonia.Headless.XUnit;
 
 namespace ZalleZo.LocalApp.Tests;
@@ -9,10 +8,7 @@ public class SocketTests
 {
     private static async Task assertCanaryAnswered(ClientWebSocket socket)
     {
-        var reply = await TestApp.Request(socket, """{"messageType":0,"guid":"canary-1"}""");
-        Assert.True(reply.GetProperty("acknowledged").GetBoolean());
-        Assert.Equal("canary-1", reply.GetProperty("guid").GetString());
-        Assert.Equal(JsonValueKind.Null, reply.GetProperty("error").ValueKind);
+        TestApp.AssertAcknowledged(await TestApp.Request(socket, """{"messageType":0,"guid":"canary-1"}"""), "canary-1");
     }
 
     private static async Task<HttpStatusCode> refusedStatus(int port, string query)

@@ -123,6 +123,18 @@ public static class TestApp
     public static Task<JsonElement> Command(ClientWebSocket socket, int messageType, string guid, object data) =>
         Request(socket, JsonSerializer.Serialize(new { messageType, guid, data }));
 
+    /// <summary>
+    /// The reply acknowledges the request of this guid without an error.
+    /// </summary>
+    public static void AssertAcknowledged(JsonElement reply, string guid)
+    {
+        Assert.True(reply.GetProperty("acknowledged").GetBoolean());
+        Assert.Equal(guid, reply.GetProperty("guid").GetString());
+        Assert.Equal(JsonValueKind.Null, reply.GetProperty("error").ValueKind);
+    }
+
+    public static string ErrorOf(JsonElement reply) => reply.GetProperty("error").GetProperty("message").GetString()!;
+
     public static async Task<JsonElement> Request(ClientWebSocket socket, string message)
     {
         await socket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
