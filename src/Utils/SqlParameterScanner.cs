@@ -68,8 +68,8 @@ public class SqlParameterScanner
                 return;
             }
 
-            
-            if (current == '\\')
+            // An escaped backslash escapes nothing after it.
+            if (current == '\\' && !escapeNext)
             {
                 escapeNext = true;
                 continue;

@@ -74,6 +74,7 @@ public class DatabaseTests
     [InlineData("a = \"?\" AND b = ?", new[] { 16 })]
     [InlineData("a = 'it''s ?' AND b = ?", new[] { 22 })]
     [InlineData("a = 'x\\'?' AND b = ?", new[] { 19 })]
+    [InlineData("a = 'x\\\\' AND b = ?", new[] { 18 })]
     [InlineData("a = \\? AND b = ?", new[] { 15 })]
     [InlineData("a ?? b AND c = ?", new[] { 15 })]
     [InlineData("a = 'unclosed ?", new int[0])]
