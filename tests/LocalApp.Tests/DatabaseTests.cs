@@ -9,7 +9,7 @@ namespace ZalleZo.LocalApp.Tests;
 /// <summary>
 /// Against the PostgreSQL table of tests/data/items.sql, through the DSN of tests/data/odbc.ini.
 /// </summary>
-public class DatabaseTests
+public class DatabaseTests : TestApp.ServerTest
 {
     private const int Database = 3;
     private const string Dsn = "gslocal_test";

@@ -5,7 +5,7 @@ using ZalleZo.LocalApp.Services;
 
 namespace ZalleZo.LocalApp.Tests;
 
-public class FileTests
+public class FileTests : TestApp.ServerTest
 {
     private const int File = 1;
     private const int Folder = 2;

@@ -4,7 +4,7 @@ using Avalonia.Headless.XUnit;
 
 namespace ZalleZo.LocalApp.Tests;
 
-public class SocketTests
+public class SocketTests : TestApp.ServerTest
 {
     private static async Task assertCanaryAnswered(ClientWebSocket socket)
     {

@@ -54,6 +54,18 @@ public static class TestApp
         void IControlledApplicationLifetime.Shutdown(int exitCode) => ShutdownRequests++;
     }
 
+    /// <summary>
+    /// A test whose server is stopped when it ends, so that its sockets have finished logging (which
+    /// goes through the UI dispatcher) before the next test sets its application up.
+    /// </summary>
+    public abstract class ServerTest : IAsyncLifetime
+    {
+        public Task InitializeAsync() => Task.CompletedTask;
+
+        // A test that runs outside the headless application may come before any services exist.
+        public Task DisposeAsync() => GlobalState.ServiceProvider?.GetService<IWebServerService>()?.StopServer() ?? Task.CompletedTask;
+    }
+
     public static string CloudUrl => Environment.GetEnvironmentVariable("GSLOCAL_URL_PREFIX")!;
 
     public static T Get<T>() where T : notnull => GlobalState.ServiceProvider.GetRequiredService<T>();
