@@ -179,8 +179,13 @@ public class Server {
     pendingRequests.AddOrUpdate(request.Guid, taskCompletionSource, (_, _) => taskCompletionSource);
     
     await logService.AddLog(LocalAppStr.SentCommandWithGUID.ReplacePlaceholders(request.MessageType, request.Guid), socketGuid);
-    await request.Send(transport.Output);
+    await transport.Write(request.Send);
     
+    // A socket that closes before the client answers ends the wait.
+    if (await Task.WhenAny(taskCompletionSource.Task, transport.Running) != taskCompletionSource.Task) {
+      pendingRequests.TryRemove(request.Guid, out _);
+      throw new Exception(LocalAppStr.ConnectionClosed);
+    }
     return (T)(await taskCompletionSource.Task);
   }
 
@@ -189,6 +194,9 @@ public class Server {
   }
   
   private async Task handleWebSocketRequests(WebSocketsTransport webSocketsTransport, string socketGuid) {
+    // File commands share this socket's streams and readers, so they run one at a time in the
+    // order they arrive.
+    var fileTurns = new SemaphoreSlim(1, 1);
     while (true) {
       var result = await webSocketsTransport.Input.ReadAsync();
       var buffer = result.Buffer;
@@ -206,12 +214,13 @@ public class Server {
             responseData.Error = new ThreadError {
               Message = "Invalid JSON"
             };
-            await responseData.Send(webSocketsTransport.Output);
+            await webSocketsTransport.Write(responseData.Send);
             continue;
           }
           
           await logService.AddLog(LocalAppStr.ReceivedCommandWithGUID.ReplacePlaceholders(clientToServerData.MessageType, clientToServerData.Guid), socketGuid);
           
+          var fileTurn = !clientToServerData.Acknowledged && clientToServerData.MessageType == ClientToServerMessageType.File ? fileTurns.WaitAsync() : null;
           var asyncProcessing = Task.Factory.StartNew(async () => {
             if (clientToServerData.Acknowledged) {
               if (pendingRequests.Remove(clientToServerData.Guid, out var pendingRequest)) {
@@ -225,7 +234,12 @@ public class Server {
                   responseData = await handleCanary();
                   break;
                 case ClientToServerMessageType.File:
-                  responseData = await handleFile((FileMessageData)clientToServerData, socketGuid);
+                  await fileTurn;
+                  try {
+                    responseData = await handleFile((FileMessageData)clientToServerData, socketGuid);
+                  } finally {
+                    fileTurns.Release();
+                  }
                   break;
                 case ClientToServerMessageType.Folder:
                   responseData = handleFolder((FolderMessageData)clientToServerData);
@@ -240,7 +254,7 @@ public class Server {
               };
             } finally {
               responseData.Guid = clientToServerData.Guid;
-              await responseData.Send(webSocketsTransport.Output);
+              await webSocketsTransport.Write(responseData.Send);
               
               await logService.AddLog(LocalAppStr.SentAcknowledgementForCommand.ReplacePlaceholders(clientToServerData.MessageType, clientToServerData.Guid), socketGuid);
             }

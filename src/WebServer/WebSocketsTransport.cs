@@ -14,6 +14,10 @@ public class WebSocketsTransport
 {
     public PipeReader Input => server!.Input;
     public PipeWriter Output => server!.Output;
+    /// <summary>
+    /// Completes when the socket has closed.
+    /// </summary>
+    public Task Running => running;
     private readonly TimeSpan closeTimeout = TimeSpan.FromSeconds(5);
     private readonly WebSocket webSocket;
 
@@ -22,6 +26,7 @@ public class WebSocketsTransport
     private IDuplexPipe? server;
     private IDuplexPipe? client;
     private volatile bool aborted;
+    private readonly SemaphoreSlim outputLock = new(1, 1);
 
     public WebSocketsTransport(WebSocket webSocket)
     {
@@ -31,12 +36,30 @@ public class WebSocketsTransport
     public void Start()
     {
         // Input and Output must exist before processSocketAsync starts, because both loops use the
-        // client ends straight away.
-        var pair = DuplexPipe.CreateConnectionPair(new PipeOptions(), new PipeOptions());
+        // client ends straight away. Each flush waits until the other end has read it, so a read
+        // holds one whole message and the socket sends each written message as its own frame.
+        var messageAtATime = new PipeOptions(pauseWriterThreshold: 1, resumeWriterThreshold: 1);
+        var pair = DuplexPipe.CreateConnectionPair(messageAtATime, messageAtATime);
         server = pair.Server;
         client = pair.Client;
 
         running = processSocketAsync();
+    }
+
+    /// <summary>
+    /// Output takes one writer at a time, so messages written from several tasks are not mixed.
+    /// </summary>
+    public async Task Write(Func<PipeWriter, Task> write)
+    {
+        await outputLock.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            await write(Output).ConfigureAwait(false);
+        }
+        finally
+        {
+            outputLock.Release();
+        }
     }
 
     private async Task processSocketAsync()
@@ -281,7 +304,7 @@ public class WebSocketsTransport
 
             if (webSocket.State != WebSocketState.Closed)
             {
-                await webSocket?.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                await webSocket?.CloseAsync(WebSocketCloseStatus.NormalClosure, null, stopCts.Token);
             }
         }
         catch { }

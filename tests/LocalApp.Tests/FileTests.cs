@@ -69,6 +69,30 @@ public class FileTests : TestApp.ServerTest
     }
 
     [AvaloniaFact]
+    public async Task QuickCommands_EachGetOneReplyInOrder()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("gslocal-test").FullName, "a.txt");
+        System.IO.File.WriteAllLines(path, Enumerable.Range(0, 20).Select(i => $"line{i}"));
+        using var socket = await TestApp.SignInAndConnect(5606);
+        TestApp.AssertAcknowledged(await TestApp.Command(socket, File, "r1", new { eventType = 0, filePath = path, fileOpenType = 0 }), "r1");
+
+        // Sent without waiting for replies, as a client that reads a file line by line does.
+        for (var i = 0; i < 20; i++)
+        {
+            var message = JsonSerializer.Serialize(new { messageType = File, guid = $"l{i}", data = new { eventType = 4, fileGuid = "r1" } });
+            await socket.SendAsync(System.Text.Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+        var lines = new Dictionary<string, string?>();
+        for (var i = 0; i < 20; i++)
+        {
+            var reply = await TestApp.Receive(socket);
+            Assert.Equal(JsonValueKind.Null, reply.GetProperty("error").ValueKind);
+            lines[reply.GetProperty("guid").GetString()!] = reply.GetProperty("data").GetString();
+        }
+        Assert.All(Enumerable.Range(0, 20), i => Assert.Equal($"line{i}", lines[$"l{i}"]));
+    }
+
+    [AvaloniaFact]
     public async Task FolderCommands_CreateSearchDelete()
     {
         var root = Path.Combine(Directory.CreateTempSubdirectory("gslocal-test").FullName, "top");
