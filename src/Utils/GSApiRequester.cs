@@ -1,6 +1,7 @@
 using ZalleZo.LocalApp.Models;
 using ZalleZo.LocalApp.Models.ServerToClient;
 using ZalleZo.LocalApp.Services;
+using System.Net;
 using System.Net.Http.Json;
 using ZalleZo.LocalApp.Models.ClientToServer;
 using ZalleZo.LocalApp.WebServer;
@@ -40,7 +41,8 @@ public class GSApiRequester
             new ApiCredentialsRequestData()
         );
 
-        HttpClient httpClient = new HttpClient();
+        // Replies come compressed in the encodings that Accept-Encoding offers below.
+        using HttpClient httpClient = new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.All });
 
         httpClient.DefaultRequestHeaders.Add("User-Agent","TELSALIA Local App");
         httpClient.DefaultRequestHeaders.Add("Content", "application/json");

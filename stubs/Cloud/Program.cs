@@ -32,7 +32,11 @@ builder.WebHost.ConfigureKestrel(options =>
     options.ListenLocalhost(44328, listen => listen.UseHttps(certificate));
 });
 
+// Replies are compressed when the request accepts it, as a server that honours Accept-Encoding does.
+builder.Services.AddResponseCompression(options => options.EnableForHttps = true);
+
 var app = builder.Build();
+app.UseResponseCompression();
 var keys = new Dictionary<string, RsaSecurityKey>();
 
 app.MapGet("/info/{companyId}.json", (string companyId) =>
