@@ -50,6 +50,7 @@ namespace ZalleZo.LocalApp.Services
                     var latestFile = await DownloadLatestVersion(client);
                     if (!await ValidateLatestVersionHash(client, latestFile))
                     {
+                        File.Delete(latestFile);
                         return;
                     }
                     if (webServerService.Server.Busy())

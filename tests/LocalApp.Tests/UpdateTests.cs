@@ -50,17 +50,26 @@ public class UpdateTests
     }
 
     [AvaloniaFact]
-    public async Task UpdatePage_WrongHash_FailsValidation()
+    public async Task UpdatePage_WrongHash_FailsValidationAndDeletesTheDownload()
     {
+        var downloads = Directory.CreateTempSubdirectory("gslocal-test").FullName;
+        var tempFolder = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", downloads);
         TestApp.OfferVersion("99.0.0", "0000");
         try
         {
             Assert.Equal(
                 [LocalAppStr.NewVersionFound, LocalAppStr.DownloadingNewVersion, LocalAppStr.ValidatingDownload, LocalAppStr.FailedValidation],
                 await runUpdatePage());
+            Assert.Empty(Directory.GetFiles(downloads));
+
+            await TestApp.Get<IAutoUpdateService>().CheckForUpdates();
+            Assert.Empty(Directory.GetFiles(downloads));
+            Assert.Equal(0, TestApp.Lifetime.ShutdownRequests);
         }
         finally
         {
+            Environment.SetEnvironmentVariable("TMPDIR", tempFolder);
             TestApp.OfferVersion("0.0.1");
         }
     }

@@ -80,6 +80,7 @@ namespace ZalleZo.LocalApp.GUI.ViewModels
                 if (!validationPass)
                 {
                     LoadingMessage = LocalAppStr.FailedValidation;
+                    File.Delete(downloadFile);
                     // The failure message stays up longer than the others so it can be read before
                     // the page changes.
                     await Task.Delay(TimeSpan.FromSeconds(10));
