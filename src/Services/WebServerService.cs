@@ -64,6 +64,7 @@ namespace ZalleZo.LocalApp.Services
             if (webApplication is not null)
             {
                 await webApplication.StopAsync();
+                await webApplication.DisposeAsync();
                 // Cleared so a later StartServer call can start a new instance.
                 webApplication = null;
             }

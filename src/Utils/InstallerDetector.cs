@@ -11,8 +11,10 @@ public static class InstallerDetector
     {
         try
         {
-            // Only the existence of the mutex matters; the handle is not used.
-            return Mutex.TryOpenExisting(MUTEX_NAME, out Mutex mutex);
+            // Only the existence of the mutex matters; the handle is closed at once.
+            var exists = Mutex.TryOpenExisting(MUTEX_NAME, out Mutex mutex);
+            mutex?.Dispose();
+            return exists;
         }
         catch (UnauthorizedAccessException)
         {
