@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 export DEBIAN_FRONTEND=noninteractive
 apt-get update -qq
-apt-get install -y -qq --no-install-recommends xvfb x11-utils xsel xdg-utils curl libfontconfig1 libx11-6 libice6 libsm6 \
+apt-get install -y -qq --no-install-recommends xvfb x11-utils xsel xdotool xdg-utils curl libfontconfig1 libx11-6 libice6 libsm6 \
     postgresql unixodbc odbc-postgresql >/dev/null
 
 # PostgreSQL with the test role, database and table, reached through the DSN of tests/data/odbc.ini.

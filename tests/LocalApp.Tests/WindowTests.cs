@@ -75,6 +75,56 @@ public class WindowTests
         Assert.Equal(6001, settings.Port);
     }
 
+    /// <summary>
+    /// Runs one of the display's tools (xdotool, xsel) and gives what it printed.
+    /// </summary>
+    private static string x11(string tool, params string[] args)
+    {
+        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(tool, args) { RedirectStandardOutput = true })!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output.Trim();
+    }
+
+    [Fact]
+    public async Task PortPanel_PastesDigitsFromTheDesktopClipboard()
+    {
+        var data = Directory.CreateTempSubdirectory("gslocal-test").FullName;
+        Directory.CreateDirectory(Path.Combine(data, "GS Local"));
+        var settingsFile = Path.Combine(data, "GS Local", "gslocal.settings");
+        File.WriteAllText(settingsFile, """{"environment":2,"port":5000}""");
+        using var program = TestApp.StartProgram(data);
+        try
+        {
+            var window = x11("xdotool", "search", "--sync", "--onlyvisible", "--name", "^TELSALIA Local$");
+            var click = (int x, int y) => x11("xdotool", "mousemove", "--window", window, $"{x}", $"{y}", "click", "1");
+            // The update page comes first, so the company ID page's port panel is tried until its
+            // Save has stored a port.
+            await TestApp.WaitFor(() =>
+            {
+                click(57, 565);
+                click(138, 399);
+                x11("xdotool", "key", "ctrl+a");
+                foreach (var pasted in new[] { "7a", "6123" })
+                {
+                    using var xsel = System.Diagnostics.Process.Start("sh", ["-c", $"printf {pasted} | xsel -ib -t 20000"])!;
+                    xsel.WaitForExit();
+                    x11("xdotool", "key", "ctrl+v");
+                    Thread.Sleep(500);
+                }
+                click(73, 478);
+                Thread.Sleep(500);
+                return !File.ReadAllText(settingsFile).Contains("5000");
+            }, 60);
+            Assert.Contains("\"port\":6123", File.ReadAllText(settingsFile));
+        }
+        finally
+        {
+            program.Kill(true);
+            program.WaitForExit();
+        }
+    }
+
     [AvaloniaFact]
     public async Task Container_SwitchesSubPagesAndShowsServerStatus()
     {

@@ -140,7 +140,7 @@ namespace ZalleZo.LocalApp.GUI.Components
             return true;
         }
         
-        protected override void OnKeyDown(KeyEventArgs e)
+        protected override async void OnKeyDown(KeyEventArgs e)
         {
             // Pasted text is checked before the TextBox handles Ctrl+V, so a paste containing
             // non-digits is blocked.
@@ -148,11 +148,13 @@ namespace ZalleZo.LocalApp.GUI.Components
             {
                 if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
                 {
-                    // .Result blocks the UI thread until the clipboard read finishes.
-                    var text = lifetime.MainWindow.Clipboard.TryGetTextAsync().Result;
-                    if (!IsTextNumeric(text))
+                    // The clipboard read may need the UI thread, so it is awaited and not waited
+                    // on: the key is handled now and the text pasted once it has been read.
+                    e.Handled = true;
+                    var text = lifetime.MainWindow?.Clipboard is { } clipboard ? await clipboard.TryGetTextAsync() : null;
+                    if (IsTextNumeric(text))
                     {
-                        e.Handled = true;
+                        Paste();
                     }
                 }
                 else
