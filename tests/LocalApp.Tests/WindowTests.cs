@@ -86,37 +86,42 @@ public class WindowTests
         return output.Trim();
     }
 
+    /// <summary>
+    /// Puts text on the display's clipboard.
+    /// </summary>
+    private static void copy(string text)
+    {
+        using var xsel = System.Diagnostics.Process.Start("sh", ["-c", $"printf {text} | xsel -ib"])!;
+        xsel.WaitForExit();
+    }
+
     [Fact]
-    public async Task PortPanel_PastesDigitsFromTheDesktopClipboard()
+    public async Task SettingsPage_PastesDigitsFromTheDesktopClipboard()
     {
         var data = Directory.CreateTempSubdirectory("gslocal-test").FullName;
         Directory.CreateDirectory(Path.Combine(data, "GS Local"));
-        var settingsFile = Path.Combine(data, "GS Local", "gslocal.settings");
-        File.WriteAllText(settingsFile, """{"environment":2,"port":5000}""");
+        File.WriteAllText(Path.Combine(data, "GS Local", "gslocal.settings"), """{"rememberCompanyId":true,"companyId":"ACME0001","environment":2,"port":5504}""");
+        // As on a desktop, the clipboard has been used before the program starts.
+        copy("7a");
         using var program = TestApp.StartProgram(data);
         try
         {
+            // Signing in closes the window; a second launch shows it again.
+            await TestApp.WaitFor(() => TestApp.IsListening(5504), 60);
+            await TestApp.WaitFor(() => x11("xdotool", "search", "--onlyvisible", "--name", "^TELSALIA Local$") == "");
+            TestApp.StartProgram(data).WaitForExit();
             var window = x11("xdotool", "search", "--sync", "--onlyvisible", "--name", "^TELSALIA Local$");
             var click = (int x, int y) => x11("xdotool", "mousemove", "--window", window, $"{x}", $"{y}", "click", "1");
-            // The update page comes first, so the company ID page's port panel is tried until its
-            // Save has stored a port.
-            await TestApp.WaitFor(() =>
+            click(117, 157);
+            foreach (var pasted in new[] { "7a", "6123" })
             {
-                click(57, 565);
-                click(138, 399);
-                x11("xdotool", "key", "ctrl+a");
-                foreach (var pasted in new[] { "7a", "6123" })
-                {
-                    using var xsel = System.Diagnostics.Process.Start("sh", ["-c", $"printf {pasted} | xsel -ib -t 20000"])!;
-                    xsel.WaitForExit();
-                    x11("xdotool", "key", "ctrl+v");
-                    Thread.Sleep(500);
-                }
-                click(73, 478);
-                Thread.Sleep(500);
-                return !File.ReadAllText(settingsFile).Contains("5000");
-            }, 60);
-            Assert.Contains("\"port\":6123", File.ReadAllText(settingsFile));
+                copy(pasted);
+                click(630, 258);
+                x11("xdotool", "key", "ctrl+a", "ctrl+v");
+                Thread.Sleep(1000);
+            }
+            click(523, 399);
+            await TestApp.WaitFor(() => TestApp.IsListening(6123));
         }
         finally
         {

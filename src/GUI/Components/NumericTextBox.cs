@@ -154,7 +154,8 @@ namespace ZalleZo.LocalApp.GUI.Components
                     var text = lifetime.MainWindow?.Clipboard is { } clipboard ? await clipboard.TryGetTextAsync() : null;
                     if (IsTextNumeric(text))
                     {
-                        Paste();
+                        // Inserted as a paste inserts it, without a second clipboard read.
+                        SelectedText = text;
                     }
                 }
                 else
