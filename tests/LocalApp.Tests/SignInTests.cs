@@ -8,7 +8,7 @@ using ZalleZo.LocalApp.Services;
 
 namespace ZalleZo.LocalApp.Tests;
 
-public class SignInTests
+public class SignInTests : TestApp.ServerTest
 {
     [AvaloniaFact]
     public async Task SignIn_StartsServerShowsContainerClosesWindowAndNotifies()
@@ -32,7 +32,6 @@ public class SignInTests
         var nextPage = new CompanyIdPageViewModel();
         await TestApp.WaitFor(() => TestApp.Get<IRoutingService>().CurrentPage is SubPageContainerViewModel);
         Assert.Equal("ACME0001", nextPage.CompanyId);
-        await TestApp.Get<IWebServerService>().StopServer();
     }
 
     [AvaloniaFact]

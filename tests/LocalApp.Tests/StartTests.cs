@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -73,17 +72,6 @@ public class StartTests
     private static JsonElement readSettings(string data) =>
         JsonDocument.Parse(File.ReadAllText(Path.Combine(data, "GS Local", "gslocal.settings"))).RootElement;
 
-    private static bool windowShown()
-    {
-        using var xwininfo = Process.Start(new ProcessStartInfo("xwininfo", ["-name", "TELSALIA Local"])
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        xwininfo.WaitForExit();
-        return xwininfo.ExitCode == 0;
-    }
-
     [Fact]
     public async Task SecondLaunch_ShowsTheRunningWindowAndExits()
     {
@@ -95,11 +83,11 @@ public class StartTests
         {
             // Signing in closes the window.
             await TestApp.WaitFor(() => TestApp.IsListening(5503), 60);
-            await TestApp.WaitFor(() => !windowShown());
+            await TestApp.WaitFor(() => !TestApp.WindowShown());
 
             using var second = TestApp.StartProgram(data);
             Assert.True(second.WaitForExit(10000));
-            await TestApp.WaitFor(windowShown);
+            await TestApp.WaitFor(TestApp.WindowShown);
         }
         finally
         {

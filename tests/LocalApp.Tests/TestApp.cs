@@ -197,6 +197,20 @@ public static class TestApp
     }
 
     /// <summary>
+    /// The built program's window is on the display.
+    /// </summary>
+    public static bool WindowShown()
+    {
+        using var xwininfo = Process.Start(new ProcessStartInfo("xwininfo", ["-name", "TELSALIA Local"])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        xwininfo.WaitForExit();
+        return xwininfo.ExitCode == 0;
+    }
+
+    /// <summary>
     /// The built program, started as a user starts it, with its settings in dataFolder.
     /// </summary>
     public static Process StartProgram(string dataFolder, params string[] args)

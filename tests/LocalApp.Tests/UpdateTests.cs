@@ -5,7 +5,7 @@ using ZalleZo.LocalApp.Services;
 
 namespace ZalleZo.LocalApp.Tests;
 
-public class UpdateTests
+public class UpdateTests : TestApp.ServerTest
 {
     /// <summary>
     /// Runs the update page against the stand-in and gives the messages it showed.
@@ -100,7 +100,6 @@ public class UpdateTests
         {
             Environment.SetEnvironmentVariable("TMPDIR", tempFolder);
             TestApp.OfferVersion("0.0.1");
-            await TestApp.Get<IWebServerService>().StopServer();
         }
     }
 }

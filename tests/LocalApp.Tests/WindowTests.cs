@@ -12,7 +12,7 @@ using ZalleZo.LocalApp.Services;
 
 namespace ZalleZo.LocalApp.Tests;
 
-public class WindowTests
+public class WindowTests : TestApp.ServerTest
 {
     private static IEnumerable<T> find<T>(Visual root)
     {
@@ -108,7 +108,7 @@ public class WindowTests
         {
             // Signing in closes the window; a second launch shows it again.
             await TestApp.WaitFor(() => TestApp.IsListening(5504), 60);
-            await TestApp.WaitFor(() => x11("xdotool", "search", "--onlyvisible", "--name", "^TELSALIA Local$") == "");
+            await TestApp.WaitFor(() => !TestApp.WindowShown());
             TestApp.StartProgram(data).WaitForExit();
             var window = x11("xdotool", "search", "--sync", "--onlyvisible", "--name", "^TELSALIA Local$");
             var click = (int x, int y) => x11("xdotool", "mousemove", "--window", window, $"{x}", $"{y}", "click", "1");
@@ -204,7 +204,6 @@ public class WindowTests
         press(find<SettingsSubPageView>(window).Single(), "Cancel");
         Assert.IsType<LogSubPageViewModel>(TestApp.Get<IRoutingService>().CurrentSubPage);
         Assert.Equal(5812, TestApp.Get<ILocalSettingsService>().LocalSettings.Port);
-        await TestApp.Get<IWebServerService>().StopServer();
     }
 
     [AvaloniaFact]
