@@ -31,7 +31,7 @@ namespace CompiledAvaloniaXaml
     }
 
     /// <summary>
-    /// The deferred brushes of ButtonStyles.PopulateVariablesStyle, each of its key's theme colour.
+    /// The deferred brushes of AppStyles.PopulateVariablesStyle, each of its key's theme colour.
     /// </summary>
     public static class XamlClosure_2
     {

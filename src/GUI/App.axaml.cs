@@ -20,14 +20,14 @@ public partial class App : Application
 
         // The compiled styles come after the Fluent theme so that they override it.
         var serviceProvider = XamlIlRuntimeHelpers.CreateRootServiceProviderV2();
-        Styles.Add(ButtonStyles.CreateVariablesStyle(serviceProvider));
-        Styles.Add(ButtonStyles.CreateBaseStyles(serviceProvider));
-        Styles.Add(ButtonStyles.CreateTypographyStyles(serviceProvider));
-        Styles.Add(ButtonStyles.CreateButtonStyles(serviceProvider));
-        Styles.Add(ButtonStyles.CreateFormControlStyles(serviceProvider));
-        Styles.Add(ButtonStyles.CreateCardStyles(serviceProvider));
-        Styles.Add(ButtonStyles.CreateOverlayStyles(serviceProvider));
-        Styles.Add(ButtonStyles.CreateCodeStyles(serviceProvider));
+        Styles.Add(AppStyles.CreateVariablesStyle(serviceProvider));
+        Styles.Add(AppStyles.CreateBaseStyles(serviceProvider));
+        Styles.Add(AppStyles.CreateTypographyStyles(serviceProvider));
+        Styles.Add(AppStyles.CreateButtonStyles(serviceProvider));
+        Styles.Add(AppStyles.CreateFormControlStyles(serviceProvider));
+        Styles.Add(AppStyles.CreateCardStyles(serviceProvider));
+        Styles.Add(AppStyles.CreateOverlayStyles(serviceProvider));
+        Styles.Add(AppStyles.CreateCodeStyles(serviceProvider));
     }
 
     public override void OnFrameworkInitializationCompleted()

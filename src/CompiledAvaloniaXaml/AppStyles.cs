@@ -8,8 +8,7 @@ using Avalonia.Styling;
 
 namespace CompiledAvaloniaXaml
 {
-    [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
-    public partial class ButtonStyles
+    public partial class AppStyles
     {
         /// <summary>
         /// Fills the style's resources with theme values. Add rejects a key already present, so

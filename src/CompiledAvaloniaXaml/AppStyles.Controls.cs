@@ -9,9 +9,9 @@ using Avalonia.Styling;
 
 namespace CompiledAvaloniaXaml
 {
-	public partial class ButtonStyles
+	public partial class AppStyles
 	{
-		public static void LoadFormControlStyles(IServiceProvider serviceProvider, Styles styles)
+		public static void PopulateFormControlStyles(IServiceProvider serviceProvider, Styles styles)
 		{
 			Style textBox = new Style(x => x.OfType<TextBox>());
 			// Dynamic resources are looked up again when the theme changes, so these values follow
@@ -44,16 +44,16 @@ namespace CompiledAvaloniaXaml
 		}
 
 		/// <summary>
-		/// Load appends to the given collection; Create wraps it in a new Styles.
+		/// Populate appends to the given collection; Create wraps it in a new Styles.
 		/// </summary>
 		public static Styles CreateFormControlStyles(IServiceProvider serviceProvider)
 		{
 			Styles styles = new Styles();
-			LoadFormControlStyles(serviceProvider, styles);
+			PopulateFormControlStyles(serviceProvider, styles);
 			return styles;
 		}
 
-		public static void LoadCardStyles(IServiceProvider serviceProvider, Styles styles)
+		public static void PopulateCardStyles(IServiceProvider serviceProvider, Styles styles)
 		{
 			Style card = new Style(x => x.OfType<Border>().Class("card"));
 			card.Setters.Add(new Setter(Border.BoxShadowProperty, new DynamicResourceExtension("CardShadow")));
@@ -66,11 +66,11 @@ namespace CompiledAvaloniaXaml
 		public static Styles CreateCardStyles(IServiceProvider serviceProvider)
 		{
 			Styles styles = new Styles();
-			LoadCardStyles(serviceProvider, styles);
+			PopulateCardStyles(serviceProvider, styles);
 			return styles;
 		}
 
-		public static void LoadOverlayStyles(IServiceProvider serviceProvider, Styles styles)
+		public static void PopulateOverlayStyles(IServiceProvider serviceProvider, Styles styles)
 		{
 			Style overlay = new Style(x => x.OfType<Border>().Class("overlay"));
 			overlay.Setters.Add(new Setter(Border.BoxShadowProperty, new DynamicResourceExtension("DialogShadow")));
@@ -83,11 +83,11 @@ namespace CompiledAvaloniaXaml
 		public static Styles CreateOverlayStyles(IServiceProvider serviceProvider)
 		{
 			Styles styles = new Styles();
-			LoadOverlayStyles(serviceProvider, styles);
+			PopulateOverlayStyles(serviceProvider, styles);
 			return styles;
 		}
 
-		public static void LoadCodeStyles(IServiceProvider serviceProvider, Styles styles)
+		public static void PopulateCodeStyles(IServiceProvider serviceProvider, Styles styles)
 		{
 			// The relative font path below is resolved against this resource URI. The wildcard
 			// loads every matching FiraCode file as the weights of the one "Fira Code" family.
@@ -103,7 +103,7 @@ namespace CompiledAvaloniaXaml
 		public static Styles CreateCodeStyles(IServiceProvider serviceProvider)
 		{
 			Styles styles = new Styles();
-			LoadCodeStyles(serviceProvider, styles);
+			PopulateCodeStyles(serviceProvider, styles);
 			return styles;
 		}
 	}

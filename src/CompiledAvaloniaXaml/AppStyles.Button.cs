@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 namespace CompiledAvaloniaXaml {
     using System;
     using System.Globalization;
@@ -15,7 +13,7 @@ namespace CompiledAvaloniaXaml {
     using Avalonia.Media;
     using Avalonia.Styling;
 
-    public partial class ButtonStyles {
+    public partial class AppStyles {
         static public void PopulateButtonStyles(IServiceProvider serviceProvider, Styles rootInstance) {
             var codeContext = new XamlIlContext.Context<Styles>(serviceProvider, new object[] { StyleServiceKey.Singleton }, "avares://TELSALIA Local/GUI/Styles/Button.xaml");
             codeContext.RootObject = rootInstance;
@@ -137,4 +135,3 @@ namespace CompiledAvaloniaXaml {
         }
     }
 }
-#pragma warning restore 1591
