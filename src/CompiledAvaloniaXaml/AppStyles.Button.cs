@@ -35,7 +35,7 @@ namespace CompiledAvaloniaXaml {
             buttonStyle.Setters.Add(new Setter {
                 Property = TemplatedControl.TemplateProperty,
                 Value = new ControlTemplate {
-                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(XamlClosure_1.Build_1, codeContext)
+                    Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV2<Control>(ButtonTemplate.Build, codeContext)
                 }
             });
             var buttonTransitions = new Transitions();

@@ -38,21 +38,21 @@ namespace CompiledAvaloniaXaml
 
             // Brushes are built on first lookup, not here. When the lookup supplies no provider,
             // the one passed to this method is used.
-            resources.AddDeferred("ThemeBackgroundBrush", sp => XamlClosure_2.Build_1(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeForegroundBrush", sp => XamlClosure_2.Build_2(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeWhiteBrush", sp => XamlClosure_2.Build_3(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeOffWhiteBrush", sp => XamlClosure_2.Build_4(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeLightGrayBrush", sp => XamlClosure_2.Build_5(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeMedGrayBrush", sp => XamlClosure_2.Build_6(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeDarkGrayBrush", sp => XamlClosure_2.Build_7(sp ?? serviceProvider));
-            resources.AddDeferred("ThemePrimaryBrush", sp => XamlClosure_2.Build_8(sp ?? serviceProvider));
-            resources.AddDeferred("ThemePrimaryDarkBrush", sp => XamlClosure_2.Build_9(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeSecondaryBrush", sp => XamlClosure_2.Build_10(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeSecondaryDarkBrush", sp => XamlClosure_2.Build_11(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeDisabledBrush", sp => XamlClosure_2.Build_12(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeErrorBrush", sp => XamlClosure_2.Build_13(sp ?? serviceProvider));
-            resources.AddDeferred("ThemeOverlayBgBrush", sp => XamlClosure_2.Build_14(sp ?? serviceProvider));
-            resources.AddDeferred("SystemControlErrorTextForegroundBrush", sp => XamlClosure_2.Build_15(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeBackgroundBrush", sp => ThemeBrushes.Background(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeForegroundBrush", sp => ThemeBrushes.Foreground(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeWhiteBrush", sp => ThemeBrushes.White(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeOffWhiteBrush", sp => ThemeBrushes.OffWhite(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeLightGrayBrush", sp => ThemeBrushes.LightGray(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeMedGrayBrush", sp => ThemeBrushes.MedGray(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeDarkGrayBrush", sp => ThemeBrushes.DarkGray(sp ?? serviceProvider));
+            resources.AddDeferred("ThemePrimaryBrush", sp => ThemeBrushes.Primary(sp ?? serviceProvider));
+            resources.AddDeferred("ThemePrimaryDarkBrush", sp => ThemeBrushes.PrimaryDark(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeSecondaryBrush", sp => ThemeBrushes.Secondary(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeSecondaryDarkBrush", sp => ThemeBrushes.SecondaryDark(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeDisabledBrush", sp => ThemeBrushes.Disabled(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeErrorBrush", sp => ThemeBrushes.Error(sp ?? serviceProvider));
+            resources.AddDeferred("ThemeOverlayBgBrush", sp => ThemeBrushes.OverlayBg(sp ?? serviceProvider));
+            resources.AddDeferred("SystemControlErrorTextForegroundBrush", sp => ThemeBrushes.SystemControlErrorTextForeground(sp ?? serviceProvider));
 
             resources.Add("FontSizeSmall", 13d);
             resources.Add("FontSizeNormal", 15d);
@@ -97,13 +97,13 @@ namespace CompiledAvaloniaXaml
 
             // These keys use the names the stock control themes look up, so defining them here
             // restyles focused text boxes and checked check boxes.
-            resources.AddDeferred("TextControlBorderBrushFocused", sp => XamlClosure_2.Build_16(sp ?? serviceProvider));
-            resources.AddDeferred("TextControlForegroundFocused", sp => XamlClosure_2.Build_17(sp ?? serviceProvider));
+            resources.AddDeferred("TextControlBorderBrushFocused", sp => ThemeBrushes.TextControlBorderFocused(sp ?? serviceProvider));
+            resources.AddDeferred("TextControlForegroundFocused", sp => ThemeBrushes.TextControlForegroundFocused(sp ?? serviceProvider));
             resources.Add("TextControlBorderThemeThicknessFocused", new Thickness(1d, 1d, 1d, 1d));
-            resources.AddDeferred("TextControlForegroundDisabled", sp => XamlClosure_2.Build_18(sp ?? serviceProvider));
-            resources.AddDeferred("CheckBoxCheckBackgroundFillChecked", sp => XamlClosure_2.Build_19(sp ?? serviceProvider));
-            resources.AddDeferred("CheckBoxCheckBackgroundFillCheckedPointerOver", sp => XamlClosure_2.Build_20(sp ?? serviceProvider));
-            resources.AddDeferred("CheckBoxCheckBackgroundStrokeCheckedPointerOver", sp => XamlClosure_2.Build_21(sp ?? serviceProvider));
+            resources.AddDeferred("TextControlForegroundDisabled", sp => ThemeBrushes.TextControlForegroundDisabled(sp ?? serviceProvider));
+            resources.AddDeferred("CheckBoxCheckBackgroundFillChecked", sp => ThemeBrushes.CheckBoxCheckBackgroundFillChecked(sp ?? serviceProvider));
+            resources.AddDeferred("CheckBoxCheckBackgroundFillCheckedPointerOver", sp => ThemeBrushes.CheckBoxCheckBackgroundFillCheckedPointerOver(sp ?? serviceProvider));
+            resources.AddDeferred("CheckBoxCheckBackgroundStrokeCheckedPointerOver", sp => ThemeBrushes.CheckBoxCheckBackgroundStrokeCheckedPointerOver(sp ?? serviceProvider));
         }
 
         /// <summary>
