@@ -70,14 +70,14 @@ public class ODBCParameterizer
                 }
 
                 continue;
-            };
+            }
             
             {
-                var primatriveParam = jsonParameterToPrimitive(parameters[index]);
-                command.Parameters.AddWithValue(index.ToString(), primatriveParam);
-                paramsToLog.Add(StringUtils.ReplacePlaceholders(LocalAppStr.ParameterIndexBlank, $"{index + 1}", primitiveToLog(primatriveParam)));
+                var primitiveParam = jsonParameterToPrimitive(parameters[index]);
+                command.Parameters.AddWithValue(index.ToString(), primitiveParam);
+                paramsToLog.Add(StringUtils.ReplacePlaceholders(LocalAppStr.ParameterIndexBlank, $"{index + 1}", primitiveToLog(primitiveParam)));
             }
-        };
+        }
 
         command.CommandText = sql;
     }
@@ -89,7 +89,7 @@ public class ODBCParameterizer
     private object jsonParameterToPrimitive(object param)
     {
         // JSON null, and any value that is not a JsonElement, binds as DBNull.
-        var primitive = (object)DBNull.Value;
+        object primitive = DBNull.Value;
         if (param is JsonElement jsonParameter)
         {
             switch (jsonParameter.ValueKind)
@@ -100,11 +100,11 @@ public class ODBCParameterizer
                 case JsonValueKind.Number:
                     // Numbers are read as decimal, so fractions keep their exact value; a number
                     // too large for decimal throws.
-                    primitive = jsonParameter.GetDecimal()!;
+                    primitive = jsonParameter.GetDecimal();
                     break;
                 case JsonValueKind.True:
                 case JsonValueKind.False:
-                    primitive = jsonParameter.GetBoolean()!;
+                    primitive = jsonParameter.GetBoolean();
                     break;
                 case JsonValueKind.Array:
                     throw new Exception(LocalAppStr.ArraysMayNotBeNested);
