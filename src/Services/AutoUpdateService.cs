@@ -128,9 +128,9 @@ namespace ZalleZo.LocalApp.Services
             try
             {
                 using var fileStream = File.OpenRead(latestExePath);
-                using var SHA256 = System.Security.Cryptography.SHA256.Create();
+                using var sha256 = SHA256.Create();
                 
-                var hash = SHA256.ComputeHash(fileStream);
+                var hash = sha256.ComputeHash(fileStream);
                 var hashString = BitConverter.ToString(hash).Replace("-", "");
                 return latestSHA == hashString;
             }

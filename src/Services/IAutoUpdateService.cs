@@ -34,7 +34,7 @@ namespace ZalleZo.LocalApp.Services
         System.Version GetCurrentVersion();
 
         /// <summary>
-        /// Validates the SHA512 hash of the latest version of the LocalApp EXE against the hash provided by the LocalApp API.
+        /// Validates the SHA256 hash of the latest version of the LocalApp EXE against the hash provided by the LocalApp API.
         /// </summary>
         Task<bool> ValidateLatestVersionHash(HttpClient client, string latestExePath);
 

@@ -445,8 +445,8 @@ public class Server {
           var executeMessageData = ((DatabaseExecuteMessageData)databaseMessageData).GetData();
 
           var gsApiRequester = new GSApiRequester(customerAuthService, localSettingsService, logService, this);
-          var read = await gsApiRequester.GetDatabaseQuery(executeMessageData.QueryId, socketGuid);
-          var odbcParameterizer = new ODBCParameterizer(command, read, executeMessageData.Params);
+          var query = await gsApiRequester.GetDatabaseQuery(executeMessageData.QueryId, socketGuid);
+          var odbcParameterizer = new ODBCParameterizer(command, query, executeMessageData.Params);
           
           odbcParameterizer.UpdateCommand(out var paramsToLog);
 

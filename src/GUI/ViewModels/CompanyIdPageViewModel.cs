@@ -146,10 +146,10 @@ namespace ZalleZo.LocalApp.GUI.ViewModels
                 }
                 
                 // Windows: Notify the system application is still running
-                var scheduler = GlobalState.ServiceProvider.GetService<INotificationManager>();
-                if (scheduler != null)
+                var notificationManager = GlobalState.ServiceProvider.GetService<INotificationManager>();
+                if (notificationManager != null)
                 {
-                    await scheduler.ShowNotification(new Notification
+                    await notificationManager.ShowNotification(new Notification
                     {
                         Title = "TELSALIA Local will continue to run in the background."
                     });
@@ -193,7 +193,7 @@ namespace ZalleZo.LocalApp.GUI.ViewModels
             // An empty port field gives null, and then nothing is saved and the panel stays open.
             if (Port.HasValue)
             {
-                localSettingsService.LocalSettings.Port = (int)Port;
+                localSettingsService.LocalSettings.Port = Port.Value;
                 localSettingsService.UpdateLocalSettings();
                 ToggleSettings();
             }
