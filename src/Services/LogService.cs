@@ -56,10 +56,9 @@ namespace ZalleZo.LocalApp.Services
             {
                 Directory.CreateDirectory(folderPath);
             }
-            var folder = folderPath;
             // The tick count in the name keeps each export a new file rather than overwriting the
             // last one.
-            var fullPath = Path.Combine(folder, $"logs {DateTime.Now.Ticks}.log");
+            var fullPath = Path.Combine(folderPath, $"logs {DateTime.Now.Ticks}.log");
             var contents = string.Join("\r\n", Logs);
             await File.WriteAllTextAsync(fullPath, contents);
             // UseShellExecute opens the file with the OS default handler for .log files.

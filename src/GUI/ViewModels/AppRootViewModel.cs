@@ -11,10 +11,8 @@ public class AppRootViewModel : ReactiveObject
 
     public AppRootViewModel()
     {
-        // Inicializace služby navigace
-        var provider = GlobalState.ServiceProvider;
         // Stays null when GlobalState.ServiceProvider is unset; otherwise GetRequiredService
         // throws if IRoutingService is unregistered.
-        RoutingService = provider?.GetRequiredService<IRoutingService>();
+        RoutingService = GlobalState.ServiceProvider?.GetRequiredService<IRoutingService>();
     }
 }
